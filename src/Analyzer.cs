@@ -2,6 +2,9 @@ namespace Kurator;
 
 using System.Runtime.InteropServices;
 
+/// <summary>How one analysis run ended.</summary>
+public enum AnalysisStatus { Done, Failed, Cancelled }
+
 /// <summary>
 /// What one analysis run produced. `Result` is only meaningful with `Done`.
 /// </summary>

@@ -4,6 +4,14 @@ using System.Text.Json;
 
 namespace Kurator;
 
+// One report of the player's position: song id, seconds, length, playing.
+public sealed class TimeEvent
+{
+    public string Id = "";
+    public double T, D;
+    public bool Playing;
+}
+
 // Commands from the page arrive through Handle as a command name plus its args, and
 // every failure is answered with a {"ok":false,"error":...} reply, never a silently
 // missing field.

@@ -7,7 +7,7 @@ namespace Kurator;
 /// <summary>
 /// One audio file.
 /// </summary>
-public sealed class Song
+public sealed partial class Song
 {
     public string Id = "";
     public string Rel = "";

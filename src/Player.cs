@@ -400,6 +400,8 @@ public sealed class Player : IDisposable
     }
 }
 
+public enum PlayStatus { Ok, Superseded, Failed }
+
 /// <summary>
 /// Ok and Superseded are shared instances; only Failed carries a message.
 /// </summary>

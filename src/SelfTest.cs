@@ -134,7 +134,7 @@ public sealed class SelfTest
             foreach (string id in ids) w.WriteStringValue(id);
             w.WriteEndArray();
             w.WriteEndObject();
-        }, pretty: false)).RootElement;
+        }, indented: false)).RootElement;
         bridge.Handle("waves", request, json =>
         {
             JsonObject waves = (Parse(json) as JsonObject) ?? [];
@@ -293,7 +293,7 @@ public sealed class SelfTest
         report["errors"] = errorsArray;
         // Rounded to tenths, so 12.34 seconds becomes 12.3.
         report["elapsed"] = Math.Round((MainThread.Now - started) * 10) / 10;
-        report["progress"] = Parse(Json.ToText(w => library.Progress.Write(w), pretty: false));
+        report["progress"] = Parse(Json.ToText(w => library.Progress.Write(w), indented: false));
         Write(output, report);
         // Called whether or not the report could be written.
         quit();
@@ -308,7 +308,7 @@ public sealed class SelfTest
             // Round-tripped to a JsonDocument so the report is written with Json.WriteSorted from
             // a JsonElement.
             using var doc = JsonDocument.Parse(report.ToJsonString());
-            Library.AtomicWrite(output, Json.ToBytes(w => Json.WriteSorted(w, doc.RootElement), pretty: true));
+            Library.AtomicWrite(output, Json.ToBytes(w => Json.WriteSorted(w, doc.RootElement), indented: true));
         }
         catch (Exception)
         {
