@@ -386,12 +386,15 @@ public sealed class CoreWebView2
     public void PostWebMessageAsJson(string webMessageAsJson) =>
         _ = Enqueue(() => page.EvaluateExpressionAsync("window.__webviewDispatch && window.__webviewDispatch(" + JsonSerializer.Serialize(webMessageAsJson) + ")"));
 
+    /// <summary>Only the start waits its turn: a script that awaits the host must not hold up the messages it waits for.</summary>
     public Task<string> ExecuteScriptAsync(string javaScript) =>
-        Enqueue(async () =>
-        {
-            try { return (await page.EvaluateExpressionAsync<JsonElement?>(javaScript))?.GetRawText() ?? "null"; }
-            catch { return "null"; }
-        });
+        Enqueue(() => Task.FromResult(Evaluate(javaScript))).Unwrap();
+
+    private async Task<string> Evaluate(string javaScript)
+    {
+        try { return (await page.EvaluateExpressionAsync<JsonElement?>(javaScript))?.GetRawText() ?? "null"; }
+        catch { return "null"; }
+    }
 
     internal void Close()
     {
