@@ -124,21 +124,15 @@ public sealed class CoreWebView2Deferral : IDisposable
 
 public sealed class CoreWebView2ScriptDialogOpeningEventArgs : EventArgs
 {
-    private readonly Dialog dialog;
+    private readonly Action<bool, string> answer;
     private bool accepted, deferred;
 
-    internal CoreWebView2ScriptDialogOpeningEventArgs(Dialog dialog)
+    internal CoreWebView2ScriptDialogOpeningEventArgs(CoreWebView2ScriptDialogKind kind, string message, string defaultText, Action<bool, string> answer)
     {
-        this.dialog = dialog;
-        Kind = dialog.DialogType switch
-        {
-            DialogType.Confirm => CoreWebView2ScriptDialogKind.Confirm,
-            DialogType.Prompt => CoreWebView2ScriptDialogKind.Prompt,
-            DialogType.BeforeUnload => CoreWebView2ScriptDialogKind.Beforeunload,
-            _ => CoreWebView2ScriptDialogKind.Alert,
-        };
-        Message = dialog.Message ?? "";
-        DefaultText = dialog.DefaultValue ?? "";
+        Kind = kind;
+        Message = message;
+        DefaultText = defaultText;
+        this.answer = answer;
     }
 
     public CoreWebView2ScriptDialogKind Kind { get; }
@@ -156,10 +150,7 @@ public sealed class CoreWebView2ScriptDialogOpeningEventArgs : EventArgs
     /// <summary>Without a deferral the dialog is answered as soon as the handlers return.</summary>
     internal void HandlersReturned() { if (!deferred) Answer(); }
 
-    private void Answer()
-    {
-        _ = accepted ? dialog.Accept(ResultText) : dialog.Dismiss();
-    }
+    private void Answer() => answer(accepted, ResultText);
 }
 
 public sealed class CoreWebView2
@@ -216,17 +207,30 @@ public sealed class CoreWebView2
         await page.SetRequestInterceptionAsync(true).ConfigureAwait(false);
         page.Request += core.OnRequest;
         page.Load += (_, _) => control.OnUi(() => core.NavigationCompleted?.Invoke(core, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = true }));
-        page.Dialog += (_, e) => control.OnUi(() =>
+        page.Dialog += (_, e) =>
         {
-            var args = new CoreWebView2ScriptDialogOpeningEventArgs(e.Dialog);
-            core.ScriptDialogOpening?.Invoke(core, args);
-            args.HandlersReturned();
-        });
+            var kind = e.Dialog.DialogType switch
+            {
+                DialogType.Confirm => CoreWebView2ScriptDialogKind.Confirm,
+                DialogType.Prompt => CoreWebView2ScriptDialogKind.Prompt,
+                DialogType.BeforeUnload => CoreWebView2ScriptDialogKind.Beforeunload,
+                _ => CoreWebView2ScriptDialogKind.Alert,
+            };
+            core.OpenDialog(kind, e.Dialog.Message ?? "", e.Dialog.DefaultValue ?? "", (accepted, text) => _ = accepted ? e.Dialog.Accept(text) : e.Dialog.Dismiss());
+        };
         page.Error += (_, e) => core.Failed(e.Error);
         browser.Disconnected += (_, _) => { if (!core.closing) core.Failed("The browser closed."); };
         browser.TargetCreated += core.OnTargetCreated;
         return core;
     }
+
+    private void OpenDialog(CoreWebView2ScriptDialogKind kind, string message, string defaultText, Action<bool, string> answer) =>
+        control.OnUi(() =>
+        {
+            var args = new CoreWebView2ScriptDialogOpeningEventArgs(kind, message, defaultText, answer);
+            ScriptDialogOpening?.Invoke(this, args);
+            args.HandlersReturned();
+        });
 
     private void Failed(string reason) =>
         control.OnUi(() => ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs { Reason = reason }));
@@ -251,6 +255,18 @@ public sealed class CoreWebView2
     const event = new MessageEvent('message', { data: JSON.parse(json) });
     for (const fn of listeners.slice()) fn(event);
   } });
+  if (" + (Settings.AreDefaultScriptDialogsEnabled ? "false" : "true") + @") {
+    // Chromium's own dialog would show beside the host's, so the page waits on the host alone.
+    const ask = (kind, message, text) => {
+      const request = new XMLHttpRequest();
+      request.open('GET', '" + DialogPath + @"?' + new URLSearchParams({ kind, message: String(message), text: String(text) }), false);
+      request.send();
+      return JSON.parse(request.responseText);
+    };
+    window.alert = (message = '') => { ask('alert', message, ''); };
+    window.confirm = (message = '') => ask('confirm', message, '').accepted;
+    window.prompt = (message = '', text = '') => { const r = ask('prompt', message, text); return r.accepted ? r.text : null; };
+  }
   if (" + (Settings.AreBrowserAcceleratorKeysEnabled ? "false" : "true") + @") window.addEventListener('keydown', (event) => {
     if (!event.ctrlKey && !event.altKey) return;
     if (event.ctrlKey && !event.altKey && !event.shiftKey && [65, 67, 86, 88].includes(event.keyCode)) return;
@@ -260,6 +276,21 @@ public sealed class CoreWebView2
   }, true);
 })();";
         return page.EvaluateExpressionOnNewDocumentAsync(script);
+    }
+
+    private const string DialogPath = "/__webview2_dialog";
+
+    /// <summary>A dialog the page asked for through the shim: answered once the host's dialog closes.</summary>
+    private async Task AnswerDialog(IRequest request, Uri uri)
+    {
+        var query = uri.Query.TrimStart('?').Split('&').Select(p => p.Split(['='], 2))
+            .ToDictionary(p => Uri.UnescapeDataString(p[0].Replace('+', ' ')), p => p.Length > 1 ? Uri.UnescapeDataString(p[1].Replace('+', ' ')) : "");
+        var kind = query.TryGetValue("kind", out var k) && k == "confirm" ? CoreWebView2ScriptDialogKind.Confirm
+            : k == "prompt" ? CoreWebView2ScriptDialogKind.Prompt : CoreWebView2ScriptDialogKind.Alert;
+        var answered = new TaskCompletionSource<string>();
+        OpenDialog(kind, query.TryGetValue("message", out var m) ? m : "", query.TryGetValue("text", out var t) ? t : "",
+            (accepted, text) => answered.TrySetResult(JsonSerializer.Serialize(new Dictionary<string, object> { ["accepted"] = accepted, ["text"] = text })));
+        await request.RespondAsync(new ResponseData { Status = HttpStatusCode.OK, ContentType = "application/json", Body = await answered.Task });
     }
 
     private object? OnPosted(string json)
@@ -305,6 +336,11 @@ public sealed class CoreWebView2
                     return args.Cancel;
                 });
                 if (cancel) { await request.AbortAsync(RequestAbortErrorCode.Aborted); return; }
+            }
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.AbsolutePath == DialogPath && !request.IsNavigationRequest)
+            {
+                await AnswerDialog(request, uri);
+                return;
             }
             if (filters.Any(f => f.IsMatch(url)))
             {
