@@ -146,12 +146,12 @@ public sealed class Library
 		lock (gate) return root is not null && songs.TryGetValue(id, out Song? s) ? Path.Combine(root, s.Rel.Replace('/', Path.DirectorySeparatorChar)) : null;
 	}
 
-	/// <summary>The cached overview — exactly 300 × 4 bytes. Anything else is treated as no data.</summary>
+	/// <summary>The cached overview — exactly 400 × 3 bytes. Anything else is treated as no data.</summary>
 	public byte[]? Wave(string id)
 	{
 		string? file = WaveFile(id);
 		if (file is null) return null;
-		// 1200 = 300 points × 4 bytes. A truncated or stray file counts as missing.
+		// 1200 = 400 bars × 3 bytes. A truncated or stray file counts as missing.
 		try { byte[] b = File.ReadAllBytes(file); return b.Length == 1200 ? b : null; }
 		catch { return null; }
 	}
