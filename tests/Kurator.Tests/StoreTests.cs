@@ -72,6 +72,7 @@ public class StoreTests
         Assert.False(App.Ok(app.Call("setting", "{\"key\":\"volume\",\"value\":1}")));
         Assert.False(App.Ok(app.Call("openURL", "{\"url\":\"file:///etc/passwd\"}")));
         Assert.False(App.Ok(app.Call("nonsense")));
+        Assert.Equal("This Song Isn't in Your Music Folder Anymore.", app.Call("reveal", "{\"id\":\"0000000000000000\"}").GetProperty("error").GetString());
         Assert.True(App.Ok(app.Call("setting", "{\"key\":\"startAt\",\"value\":3}")));
         Assert.Equal(0.95, app.Store.StartAt);
         // A listen without seconds doesn't replace a timed one.
