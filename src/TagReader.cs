@@ -38,31 +38,26 @@ public static class TagReader
     public static Tags Read(string path, long size)
     {
         var tags = new Tags();
-        double tagLength = 0;
-        int? tagKbps = null;
+        TagLib.File? file = null;
         try
         {
-            using var file = TagLib.File.Create(path);
+            file = TagLib.File.Create(path);
             var tag = file.Tag;
             tags.Title = (tag.Title ?? "").Trim();
             tags.Artist = (tag.FirstPerformer ?? tag.FirstAlbumArtist ?? "").Trim();
             tags.Genre = (tag.FirstGenre ?? "").Trim();
             if (tag.BeatsPerMinute > 0) tags.Bpm = tag.BeatsPerMinute;
-            if (file.Properties is { } properties)
-            {
-                tagLength = properties.Duration.TotalSeconds;
-                if (properties.AudioBitrate > 0) tagKbps = properties.AudioBitrate;
-            }
         }
         catch { }
-        tags.Quality = ReadQuality(path, size, out var length, tagLength, tagKbps);
-        tags.Length = length;
+        using (file)
+            tags.Quality = ReadQuality(path, size, file?.Properties, out tags.Length);
         return tags;
     }
 
-    public static Quality ReadQuality(string path, long size) => ReadQuality(path, size, out _, 0, null);
+    public static Quality ReadQuality(string path, long size) => ReadQuality(path, size, null, out _);
 
-    private static Quality ReadQuality(string path, long size, out double length, double tagLength, int? tagKbps)
+    /// <summary>Properties are those TagLibSharp already read, or null to read them here when needed.</summary>
+    private static Quality ReadQuality(string path, long size, TagLib.Properties? properties, out double length)
     {
         var quality = new Quality();
         length = 0;
@@ -82,21 +77,20 @@ public static class TagReader
                 length = media.Seconds;
                 quality.Hz = media.SampleRate;
             }
-            if (length <= 0) length = tagLength;
-            if (length <= 0 || tagKbps is null)
-                try
-                {
-                    using var file = TagLib.File.Create(path);
-                    if (length <= 0) length = file.Properties.Duration.TotalSeconds;
-                    tagKbps ??= file.Properties.AudioBitrate > 0 ? file.Properties.AudioBitrate : null;
-                    quality.Hz ??= file.Properties.AudioSampleRate > 0 ? file.Properties.AudioSampleRate : null;
-                    if (file.Properties.BitsPerSample > 0) quality.Bits = file.Properties.BitsPerSample;
-                }
-                catch { }
+            TagLib.File? file = null;
+            try
+            {
+                if (properties is null) { file = TagLib.File.Create(path); properties = file.Properties; }
+                if (length <= 0) length = properties.Duration.TotalSeconds;
+                if (properties.AudioBitrate > 0) quality.Kbps = properties.AudioBitrate;
+                quality.Hz ??= properties.AudioSampleRate > 0 ? properties.AudioSampleRate : null;
+                if (properties.BitsPerSample > 0) quality.Bits = properties.BitsPerSample;
+            }
+            catch { }
+            finally { file?.Dispose(); }
             // Without a stated bitrate, the file's size over its length gives one.
-            quality.Kbps = tagKbps ?? (length > 0 && size > 0 ? (int)Math.Round(size * 8 / length / 1000) : null);
-            string ext = Path.GetExtension(path).TrimStart('.');
-            quality.Lossless = LosslessCodecs.Contains(ext);
+            quality.Kbps ??= length > 0 && size > 0 ? (int)Math.Round(size * 8 / length / 1000) : null;
+            quality.Lossless = LosslessCodecs.Contains(Path.GetExtension(path).TrimStart('.'));
         }
         catch { }
         return quality;
