@@ -55,6 +55,8 @@ public static class RecycleBin
             try { File.Move(full, Path.Combine(files, candidate)); }
             catch
             {
+                // A move that copied but couldn't remove the original leaves the copy: it goes too.
+                if (File.Exists(full)) File.Delete(Path.Combine(files, candidate));
                 File.Delete(infoFile);
                 throw;
             }
