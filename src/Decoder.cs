@@ -59,7 +59,7 @@ public static class Decoder
                 disposable = pcm;
                 channels = pcm.Channels;
                 // Only 1 to 8 channels are analyzed. Mono and stereo get no weights.
-                if (channels > 8 || channels < 1) return Status.Failed;
+                if (channels > 8 || channels < 1) { pcm.Dispose(); return Status.Failed; }
                 // Without a channel mask the default weights for the channel count apply.
                 if (channels > 2)
                     weights = (pcm.ChannelMask is uint mask ? Analyzer.WeightsFromMask(mask, channels) : null)
@@ -75,7 +75,7 @@ public static class Decoder
                 var media = new MediaFoundationReader(path, new MediaFoundationReader.MediaFoundationReaderSettings { RequestFloatOutput = true });
                 disposable = media;
                 channels = media.WaveFormat.Channels;
-                if (channels > 8 || channels < 1) return Status.Failed;
+                if (channels > 8 || channels < 1) { media.Dispose(); return Status.Failed; }
                 if (channels > 2)
                     weights = Analyzer.WeightsFromMask(WaveFormats.ChannelMask(media.WaveFormat), channels) ?? Analyzer.DefaultWeights(channels);
                 reader = media.ToSampleProvider();

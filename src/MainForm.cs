@@ -431,10 +431,13 @@ public sealed class MainForm : Form
         core.NavigationCompleted += OnNavigationCompleted;
         // New windows never open inside the app; only https targets go to the default browser.
         core.NewWindowRequested += (_, e) => { e.Handled = true; if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var u) && u.Scheme == "https") Bridge.OpenExternal(u.AbsoluteUri); };
-        // After a renderer failure the menu is disabled until the page reloads. This runs on the
+        // After a failure of the page's renderer or of the browser the menu is disabled until the
+        // page reloads; a helper process comes back by itself with the page intact. This runs on the
         // main thread because the event may not arrive there.
-        core.ProcessFailed += (_, _) => MainThread.Post(() =>
+        core.ProcessFailed += (_, e) => MainThread.Post(() =>
         {
+            if (e.ProcessFailedKind is not (CoreWebView2ProcessFailedKind.RenderProcessExited
+                or CoreWebView2ProcessFailedKind.RenderProcessUnresponsive or CoreWebView2ProcessFailedKind.BrowserProcessExited)) return;
             bridge.PageLoaded = false;
             RefreshMenu();
             core.Navigate("https://app.kurator/index.html");
@@ -541,6 +544,8 @@ public sealed class MainForm : Form
             webView.Focus();
             return;
         }
+        // A navigation cancelled in OnNavigationStarting leaves the page that is showing in place.
+        if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
         bridge.PageLoaded = false;
         RefreshMenu();
         // Up to three retries, with delays of 0.5, 1 and 1.5. A successful load resets the count.

@@ -347,7 +347,7 @@ public sealed class PcmReader : ISampleProvider, IDisposable
         for (int i = 0; i < samples; i++)
         {
             int at = i * width;
-            // The divisors 128, 32768, 2^23 and 2^31 map integer full scale to -1..1. For 24 bits,
+            // The divisors 128, 32768, 2^23, 2^31 and 2^63 map integer full scale to -1..1. For 24 bits,
             // the shift left then right by 8 sign-extends, so 0xFFFFFF becomes -1.
             buffer[offset + i] = IsFloat
                 ? (Bits == 32
@@ -360,6 +360,7 @@ public sealed class PcmReader : ISampleProvider, IDisposable
                     24 => (((BigEndian
                         ? (span[at] << 16) | (span[at + 1] << 8) | span[at + 2]
                         : (span[at + 2] << 16) | (span[at + 1] << 8) | span[at]) << 8) >> 8) / 8388608f,
+                    64 => (float) ((BigEndian ? BinaryPrimitives.ReadInt64BigEndian(span.Slice(at)) : BinaryPrimitives.ReadInt64LittleEndian(span.Slice(at))) / 9223372036854775808d),
                     _ => (BigEndian ? BinaryPrimitives.ReadInt32BigEndian(span.Slice(at)) : BinaryPrimitives.ReadInt32LittleEndian(span.Slice(at))) / 2147483648f,
                 };
         }

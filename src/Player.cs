@@ -329,10 +329,11 @@ public sealed class Player : IDisposable
     // Supersedes whatever is loading, pending, or playing.
     public void Stop()
     {
-        Reset(PlayResult.Superseded);
         // Reset does not change the generation, so Stop bumps it to drop an in-flight load, its
-        // timeout, and late stop events.
+        // timeout, and late stop events. It bumps first, so a Play that the superseded completion
+        // starts keeps its own generation.
         generation++;
+        Reset(PlayResult.Superseded);
     }
 
     private void Reset(PlayResult result)

@@ -310,8 +310,11 @@ public sealed class SelfTest
             using var doc = JsonDocument.Parse(report.ToJsonString());
             Library.AtomicWrite(output, Json.ToBytes(w => Json.WriteSorted(w, doc.RootElement), indented: true));
         }
-        catch (Exception)
+        catch (Exception error)
         {
+            // Without a report, the exit code and the error output tell the caller.
+            Console.Error.WriteLine("Kurator couldn't write the self-test report: " + error.Message);
+            Environment.ExitCode = 1;
         }
     }
 

@@ -245,6 +245,7 @@ public sealed class Store
         Listen = new();
         Trashed = new();
         cutStamps = new();
+        decisionsBlocked = false;
 
         if (OwnsSupportFolder)
         {
@@ -325,6 +326,7 @@ public sealed class Store
         // never overwrites the entries that were dropped.
         decisionsBlocked = damaged && OwnsSupportFolder && !MoveAside(file);
         if (decisionsBlocked) SetSaveError(SaveFailure("Your saved decisions couldn't be read or set aside."), decisions: true);
+        SetAsideDamaged = damaged && OwnsSupportFolder && !decisionsBlocked;
     }
 
     private static bool Writable(string dir)

@@ -15,6 +15,10 @@ public enum CoreWebView2WebResourceContext { All }
 
 public enum CoreWebView2ScriptDialogKind { Alert, Confirm, Prompt, Beforeunload }
 
+public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+
+public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive }
+
 public sealed class CoreWebView2Environment
 {
     public string? UserDataFolder { get; private set; }
@@ -94,6 +98,7 @@ public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs
 public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
 {
     public bool IsSuccess { get; internal set; }
+    public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
 }
 
 public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -105,6 +110,7 @@ public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs
 public sealed class CoreWebView2ProcessFailedEventArgs : EventArgs
 {
     public string Reason { get; internal set; } = "";
+    public CoreWebView2ProcessFailedKind ProcessFailedKind { get; internal set; }
 }
 
 public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
@@ -218,8 +224,8 @@ public sealed class CoreWebView2
             };
             core.OpenDialog(kind, e.Dialog.Message ?? "", e.Dialog.DefaultValue ?? "", (accepted, text) => _ = accepted ? e.Dialog.Accept(text) : e.Dialog.Dismiss());
         };
-        page.Error += (_, e) => core.Failed(e.Error);
-        browser.Disconnected += (_, _) => { if (!core.closing) core.Failed("The browser closed."); };
+        page.Error += (_, e) => core.Failed(e.Error, CoreWebView2ProcessFailedKind.RenderProcessExited);
+        browser.Disconnected += (_, _) => { if (!core.closing) core.Failed("The browser closed.", CoreWebView2ProcessFailedKind.BrowserProcessExited); };
         browser.TargetCreated += core.OnTargetCreated;
         return core;
     }
@@ -232,8 +238,8 @@ public sealed class CoreWebView2
             args.HandlersReturned();
         });
 
-    private void Failed(string reason) =>
-        control.OnUi(() => ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs { Reason = reason }));
+    private void Failed(string reason, CoreWebView2ProcessFailedKind kind) =>
+        control.OnUi(() => ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs { Reason = reason, ProcessFailedKind = kind }));
 
     /// <summary>
     /// window.chrome.webview as WebView2 gives it, and, with the browser's accelerator keys off, keys
@@ -335,7 +341,13 @@ public sealed class CoreWebView2
                     NavigationStarting?.Invoke(this, args);
                     return args.Cancel;
                 });
-                if (cancel) { await request.AbortAsync(RequestAbortErrorCode.Aborted); return; }
+                if (cancel)
+                {
+                    // As in WebView2, a cancelled navigation completes, unsuccessfully.
+                    await request.AbortAsync(RequestAbortErrorCode.Aborted);
+                    control.OnUi(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = false, WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled }));
+                    return;
+                }
             }
             if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.AbsolutePath == DialogPath && !request.IsNavigationRequest)
             {

@@ -109,6 +109,16 @@ public class PlayerTests
         Thread.Sleep(300);
         Assert.Equal("b", r.Last.Id);
 
+        // A Play that the completion starts when Stop supersedes its song loads as usual.
+        var replayed = new TaskCompletionSource<PlayResult>();
+        Ui.Run(() =>
+        {
+            r.Player.Play("d", path, 0, 3, x => r.Player.Play("e", path, 0, 3, y => replayed.TrySetResult(y)));
+            r.Player.Stop();
+        });
+        Assert.True(replayed.Task.Wait(15000));
+        Assert.Equal(PlayStatus.Ok, replayed.Task.Result.Status);
+
         var failed = r.Play("c", junk, 0, 3);
         Assert.Equal((PlayStatus.Failed, "This File May Be Damaged or in a Format Windows Can't Play."), (failed.Status, failed.Message));
         Assert.False(Ui.Run(r.Player.Resume));

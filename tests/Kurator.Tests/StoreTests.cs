@@ -159,5 +159,18 @@ public class StoreTests
         Assert.True(store.SetAsideDamaged);
         Assert.Empty(store.Answers);
         Assert.Single(Directory.GetFiles(folder, "decisions.json.damaged-*"));
+
+        // A damaged file that can't be set aside blocks saving in its own folder, not in the next.
+        string other = Audio.TempFolder(), otherFolder = Path.Combine(support, Library.FolderKey(other));
+        Directory.CreateDirectory(otherFolder);
+        File.WriteAllText(Path.Combine(otherFolder, "decisions.json"), "{\"answers\":[]}");
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        for (long second = now; second < now + 5; second++) Directory.CreateDirectory(Path.Combine(otherFolder, $"decisions.json.damaged-{second}"));
+        store.LoadDecisions(other);
+        Assert.NotNull(store.SaveError);
+        store.LoadDecisions(music);
+        store.ApplyAnswers(new() { ["a"] = "Y" });
+        store.Flush();
+        Assert.True(File.Exists(Path.Combine(folder, "decisions.json")));
     }
 }

@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using PuppeteerSharp;
+
 namespace Kurator.Tests;
 
 public class WebAndLaunchTests
@@ -37,5 +40,36 @@ public class WebAndLaunchTests
         Assert.Equal(Path.GetFullPath("report.json"), test.SelfTest);
         Assert.Equal(Path.GetFullPath("out.m3u8"), test.SaveTo);
         Assert.True(test.Background);
+    }
+
+    /// <summary>A link away from the app goes to the browser; the page that is showing stays as it was.</summary>
+    [Fact]
+    public async Task ALinkOutOfTheAppLeavesThePageAsItWas()
+    {
+        string music = Audio.TempFolder(), support = Audio.TempFolder(), temp = Audio.TempFolder();
+        var start = Launch.Kurator($"--folder \"{music}\" --support \"{support}\"");
+        // The web view's Chromium keeps its profile, and the port it can be driven on, under TMPDIR.
+        start.EnvironmentVariables["TMPDIR"] = temp;
+        using var process = Process.Start(start)!;
+        IBrowser? browser = null;
+        try
+        {
+            string? port = null;
+            Audio.WaitFor(() => (port = Directory.GetFiles(temp, "DevToolsActivePort", SearchOption.AllDirectories).FirstOrDefault()) != null);
+            var lines = File.ReadAllLines(port!);
+            browser = await Puppeteer.ConnectAsync(new ConnectOptions { BrowserWSEndpoint = $"ws://localhost:{lines[0]}{lines[1]}" });
+            var page = (await browser.PagesAsync()).Single();
+            await page.WaitForFunctionAsync("() => location.href === 'https://app.kurator/index.html' && document.readyState === 'complete'");
+
+            await page.EvaluateExpressionAsync("window.before = 1; setTimeout(() => { location.href = 'https://maker.example/'; }, 0)");
+            await Task.Delay(2000);
+            Assert.Equal("https://app.kurator/index.html", page.Url);
+            Assert.Equal(1, await page.EvaluateExpressionAsync<int>("window.before || 0"));
+        }
+        finally
+        {
+            if (browser != null) await browser.CloseAsync();
+            process.Kill();
+        }
     }
 }
