@@ -8,7 +8,7 @@ namespace Kurator;
 public sealed class TimeEvent
 {
     public string Id = "";
-    public double T, D;
+    public double Seconds, Length;
     public bool Playing;
 }
 
@@ -69,7 +69,7 @@ public sealed class Bridge
         library.OnSongs = SongsChanged;
         library.OnRemoved = PushRemoved;
         library.OnProgress = progress => Push("progress", w => progress.Write(w));
-        player.OnTime = (id, t, d, playing) => TimeChanged(new TimeEvent { Id = id, T = t, D = d, Playing = playing });
+        player.OnTime = (id, t, d, playing) => TimeChanged(new TimeEvent { Id = id, Seconds = t, Length = d, Playing = playing });
         player.OnEnded = id => Push("ended", w => { w.WriteStartObject(); w.WriteString("id", id); w.WriteEndObject(); });
         store.OnSaveError = message => Push("saveError", w =>
         {
@@ -240,8 +240,8 @@ public sealed class Bridge
         {
             w.WriteStartObject();
             w.WriteString("id", e.Id);
-            w.WriteNumber("t", e.T);
-            w.WriteNumber("d", e.D);
+            w.WriteNumber("t", e.Seconds);
+            w.WriteNumber("d", e.Length);
             w.WriteBoolean("playing", e.Playing);
             w.WriteEndObject();
         });

@@ -180,14 +180,14 @@ public sealed class SelfTest
                     report["lastTime"] = new JsonObject
                     {
                         ["id"] = time.Id,
-                        ["t"] = time.T,
-                        ["d"] = time.D,
+                        ["t"] = time.Seconds,
+                        ["d"] = time.Length,
                         ["playing"] = time.Playing,
                     };
-                double start = 0.3 * (time?.D ?? 0);
+                double start = 0.3 * (time?.Length ?? 0);
                 // Example: with a 200-second song, playback starts at 60 s, so the last time must
                 // be above 60.5 s.
-                bool moved = ok && time?.Id == id && (time?.T ?? 0) - start > 0.5;
+                bool moved = ok && time?.Id == id && (time?.Seconds ?? 0) - start > 0.5;
                 report["timeAdvanced"] = moved;
                 if (ok && !moved) errors.Add("Playback time didn't move in 3 seconds.");
                 bridge.Handle("pause", Empty, _ => AskPage());

@@ -7,19 +7,19 @@ namespace Kurator;
 public sealed class ListenEntry
 {
     public string Id = "";
-    public double? S;
-    public double T;
-    public string V = "";
+    public double? Seconds;
+    public double At;
+    public string Verdict = "";
 
     public void Write(Utf8JsonWriter w)
     {
-        // A null or non-finite S is left out; a non-finite T is written as 0.
+        // A null or non-finite Seconds is left out; a non-finite At is written as 0.
         w.WriteStartObject();
         w.WriteString("id", Id);
-        if (S is { } listened && double.IsFinite(listened))
+        if (Seconds is { } listened && double.IsFinite(listened))
             w.WriteNumber("s", listened);
-        w.WriteNumber("t", double.IsFinite(T) ? T : 0);
-        w.WriteString("v", V);
+        w.WriteNumber("t", double.IsFinite(At) ? At : 0);
+        w.WriteString("v", Verdict);
         w.WriteEndObject();
     }
 }

@@ -298,7 +298,7 @@ public sealed class Store
 
                     double? seconds = item.TryGetProperty("s", out var s) ? Number(s) : null;
                     string verdict = Json.TryString(item, "v", out var v) ? v : "";
-                    entries.Add(new ListenEntry { Id = id, V = verdict, S = seconds, T = at });
+                    entries.Add(new ListenEntry { Id = id, Verdict = verdict, Seconds = seconds, At = at });
                 }
                 Listen = CompactListen(entries);
             }
@@ -398,7 +398,7 @@ public sealed class Store
         if (decisionsFile == null) return false;
         // Example: 12.34 s becomes 12.3 s.
         double at = Math.Round(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0 * 10) / 10;  // Tenth-second: exact in JSON and on disk.
-        var entry = new ListenEntry { Id = id, V = verdict, S = seconds is double s && double.IsFinite(s) ? s : null, T = at };
+        var entry = new ListenEntry { Id = id, Verdict = verdict, Seconds = seconds is double s && double.IsFinite(s) ? s : null, At = at };
         // Removing the old entry and appending the new one keeps Listen in the order Songs were
         // last heard.
         int i = Listen.FindIndex(e => e.Id == id);
@@ -415,7 +415,7 @@ public sealed class Store
     /// <summary>
     /// A negative or non-finite duration counts as untimed.
     /// </summary>
-    private static bool IsTimed(ListenEntry e) => e.S is double s && double.IsFinite(s) && s >= 0;
+    private static bool IsTimed(ListenEntry e) => e.Seconds is double s && double.IsFinite(s) && s >= 0;
 
     /// <summary>Keeps one entry per Song: the last timed one, or the last one if none was timed.</summary>
     private static List<ListenEntry> CompactListen(List<ListenEntry> entries)

@@ -46,7 +46,7 @@ public class PlayerTests
 
         public Recorder()
         {
-            Player.OnTime = (id, t, d, playing) => { lock (Times) Times.Add(new TimeEvent { Id = id, T = t, D = d, Playing = playing }); };
+            Player.OnTime = (id, t, d, playing) => { lock (Times) Times.Add(new TimeEvent { Id = id, Seconds = t, Length = d, Playing = playing }); };
             Player.OnEnded = id => { lock (Ended) Ended.Add(id); };
         }
 
@@ -68,22 +68,22 @@ public class PlayerTests
         Audio.Wav(path, 6);
         var r = new Recorder();
         Assert.Equal(PlayStatus.Ok, r.Play("a", path, 0.5, 6).Status);
-        double start = r.Last.T;
+        double start = r.Last.Seconds;
         Assert.InRange(start, 2.9, 3.4);
         Thread.Sleep(1500);
         Assert.True(r.Last.Playing);
-        Assert.InRange(r.Last.T - start, 1.0, 2.0);
+        Assert.InRange(r.Last.Seconds - start, 1.0, 2.0);
 
         Ui.Run(r.Player.Pause);
         Thread.Sleep(300);
-        double paused = r.Last.T;
+        double paused = r.Last.Seconds;
         Thread.Sleep(700);
-        Assert.Equal(paused, r.Last.T);
+        Assert.Equal(paused, r.Last.Seconds);
         Assert.False(Ui.Run(() => r.Player.IsPlaying));
 
         Assert.True(Ui.Run(r.Player.Resume));
         Ui.Run(() => r.Player.Seek(5.2));
-        Assert.InRange(r.Last.T, 5.2, 5.6);
+        Assert.InRange(r.Last.Seconds, 5.2, 5.6);
         Audio.WaitFor(() => { lock (r.Ended) return r.Ended.Count > 0; }, 5);
         Assert.Equal(["a"], r.Ended);
         Assert.False(r.Last.Playing);

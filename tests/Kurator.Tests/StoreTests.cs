@@ -51,7 +51,7 @@ public class StoreTests
         Assert.Equal((0.5, false), (store.StartAt, store.Autoplay));
         store.LoadDecisions(store.SavedFolder);
         Assert.Equal(new Dictionary<string, string> { [a] = "Y", [b] = "N" }, store.Answers);
-        Assert.Equal((a, "Y", 12.5), (store.Listen.Single().Id, store.Listen.Single().V, store.Listen.Single().S));
+        Assert.Equal((a, "Y", 12.5), (store.Listen.Single().Id, store.Listen.Single().Verdict, store.Listen.Single().Seconds));
 
         // Clearing an answer sends the song back to the Feed.
         Assert.True(App.Ok(app.Call("answer", $"{{\"changes\":{{\"{b}\":null}}}}")));
@@ -78,7 +78,7 @@ public class StoreTests
         // A listen without seconds doesn't replace a timed one.
         app.Call("listen", $"{{\"id\":\"{a}\",\"v\":\"Y\",\"s\":4}}");
         app.Call("listen", $"{{\"id\":\"{a}\",\"v\":\"N\"}}");
-        Assert.Equal(4, app.Store.Listen.Single().S);
+        Assert.Equal(4, app.Store.Listen.Single().Seconds);
     }
 
     [Fact]
