@@ -393,9 +393,9 @@ public sealed class FeatureSink
             {
             // Power is 4|X|² for bins below N/2. For real input the imaginary part at bin 0 is
             // zero anyway.
-            var doubled = 2 * fftRe[bin];
-            var real = bin == 0 ? 0 : 2 * fftIm[bin];
-            power[bin] = (float)(doubled * doubled + real * real);
+            var real = 2 * fftRe[bin];
+            var imaginary = bin == 0 ? 0 : 2 * fftIm[bin];
+            power[bin] = (float)(real * real + imaginary * imaginary);
             }
 
         float Sum(int from, int to)
@@ -435,12 +435,12 @@ public sealed class FeatureSink
 
         if (hasPrevious)
             {
-            var newest = float.NegativeInfinity;
+            var strongest = float.NegativeInfinity;
             for (var band = 0; band < BandCount; band++)
-                if (logs[band] > newest) newest = logs[band];
+                if (logs[band] > strongest) strongest = logs[band];
             // A gap of 3.454 in natural log is a factor of about 31.6 below the strongest band.
             // The second term keeps the floor at or above ln(1e-6), about -13.8.
-            var floor = Math.Max(newest - 3.454f, MathF.Log(1e-6f));
+            var floor = Math.Max(strongest - 3.454f, MathF.Log(1e-6f));
             var kept = 0;
             var jumped = 0;
             for (var band = 0; band < BandCount; band++)
@@ -656,11 +656,11 @@ public sealed class FeatureSink
 
         // Each lag is divided by the number of frame pairs it covers and normalised to the
         // zero lag; fractional lags are interpolated linearly.
-        var lags = flux.Count;
+        var count = flux.Count;
         var top = full.Length - 1;
         var unbiased = new double[top + 1];
         for (var k = 0; k <= top; k++)
-            unbiased[k] = full[k] / (lags - k) / (full[0] / lags);
+            unbiased[k] = full[k] / (count - k) / (full[0] / count);
         double ValueAt(double l)
             {
             var k = (int)l;
@@ -675,15 +675,15 @@ public sealed class FeatureSink
         for (var step = 800; step <= 1600; step++)
             {
             var bpm = step / 10.0;
-            // Despite its name, this value is a lag in frames. For example, 120 BPM gives 60 *
-            // 43.07 / 120, about 21.5 frames.
-            var seconds = 60 * Fps / bpm;
+            // The beat period as a lag in frames. For example, 120 BPM gives 60 * 43.07 / 120,
+            // about 21.5 frames.
+            var period = 60 * Fps / bpm;
             // Only multiples of the lag that fit below top are scored. At 120 BPM with top 259
             // that is 11 harmonics.
-            var harmonics = Math.Max(1, (int)((top - 1) / seconds));
+            var harmonics = Math.Max(1, (int)((top - 1) / period));
             var score = 0d;
             for (var k = 1; k <= harmonics; k++)
-                score += ValueAt(seconds * k);
+                score += ValueAt(period * k);
             // Averaging over the harmonics keeps slow tempos, which have fewer multiples,
             // comparable with fast ones. Because the test is strict, ties keep the lower tempo.
             score /= harmonics;
@@ -697,7 +697,7 @@ public sealed class FeatureSink
         // Refine the winner and its 3:2 and 2:3 relatives that lie in range, keeping the one
         // that scores best.
         var best = estimate;
-        var bestAutocorrelation = double.NegativeInfinity;
+        var bestRefinedScore = double.NegativeInfinity;
         var found = false;
         foreach (var bpm in new[] { estimate, estimate * 1.5, estimate / 1.5 })
             {
@@ -705,9 +705,9 @@ public sealed class FeatureSink
             // skipped here.
             if (bpm is < 80 or > 160) continue;
             (var refined, var score) = RefineTempo(bpm);
-            if (!found || score > bestAutocorrelation)
+            if (!found || score > bestRefinedScore)
                 {
-                bestAutocorrelation = score;
+                bestRefinedScore = score;
                 best = refined;
                 found = true;
                 }
@@ -739,26 +739,26 @@ public sealed class FeatureSink
     /// </summary>
     private double[] Autocorrelation(int start, int end, int maxLag)
         {
-        var lags = end - start;
+        var count = end - start;
         // Two frames or fewer give an empty array, which callers treat as having no pulse.
-        if (lags <= 2) return [];
-        var series = new float[lags];
+        if (count <= 2) return [];
+        var series = new float[count];
         var mean = 0f;
-        for (var lag = 0; lag < lags; lag++)
+        for (var frame = 0; frame < count; frame++)
             {
-            series[lag] = flux[start + lag];
-            mean += series[lag];
+            series[frame] = flux[start + frame];
+            mean += series[frame];
             }
 
-        mean /= lags;
-        for (var lag = 0; lag < lags; lag++)
-            series[lag] -= mean;
-        var top = Math.Min(lags - 1, maxLag);
+        mean /= count;
+        for (var frame = 0; frame < count; frame++)
+            series[frame] -= mean;
+        var top = Math.Min(count - 1, maxLag);
         var result = new double[top + 1];
         for (var lag = 0; lag <= top; lag++)
             {
             var sum = 0f;
-            for (var offset = 0; offset < lags - lag; offset++)
+            for (var offset = 0; offset < count - lag; offset++)
                 sum += series[offset] * series[offset + lag];
             result[lag] = sum;
             }
@@ -799,8 +799,8 @@ public sealed class FeatureSink
         for (var frame = 0; frame < signal.Length; frame++)
             signal[frame] = flux[frame] - mean;
 
-        var fixedTempo = estimate;
-        var fixedScore = double.NegativeInfinity;
+        var bestTempo = estimate;
+        var bestScore = double.NegativeInfinity;
         // The loop runs 151 steps of 0.02 BPM, covering ±1.5 BPM.
         for (var step = -75; step <= 75; step++)
             {
@@ -823,14 +823,14 @@ public sealed class FeatureSink
                 score += y * y + prev * prev - w * y * prev;
                 }
 
-            if (score > fixedScore)
+            if (score > bestScore)
                 {
-                fixedScore = score;
-                fixedTempo = tempo;
+                bestScore = score;
+                bestTempo = tempo;
                 }
             }
 
-        return (fixedTempo, fixedScore);
+        return (bestTempo, bestScore);
     }
 
     /// <summary>

@@ -583,13 +583,13 @@ public sealed class Bridge
                     if (result.Moved.Count > 0)
                         Store.ApplyAnswers(result.Moved.ToDictionary(id => id, _ => (string?)null), null);
 
-                    var gone2 = result.Moved.Concat(gone).ToList();
-                    if (gone2.Count > 0)
+                    var removed = result.Moved.Concat(gone).ToList();
+                    if (removed.Count > 0)
                     {
-                        Library.Remove(gone2);
+                        Library.Remove(removed);
                         // PushRemoved dedupes through removedIds, so ids reported elsewhere as
                         // well reach the page once.
-                        PushRemoved(gone2);
+                        PushRemoved(removed);
                     }
                 }
 

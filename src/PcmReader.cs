@@ -321,12 +321,12 @@ public sealed class PcmReader : ISampleProvider, IDisposable
 
     public int Read(float[] buffer, int offset, int count)
     {
-        int wave = FrameBytes;
+        int frameBytes = FrameBytes;
         // Count is rounded down to whole frames and capped at the frames left, so trailing chunks
         // after the data are never read.
         int want = Math.Min(count / Channels, (int) Math.Min(int.MaxValue, Frames - framesRead));
         if (want <= 0) return 0;
-        int bytes = want * wave;
+        int bytes = want * frameBytes;
         if (raw.Length < bytes) raw = new byte[bytes];
 
         int got = 0;
@@ -336,7 +336,7 @@ public sealed class PcmReader : ISampleProvider, IDisposable
             if (n <= 0) break;
             got += n;
         }
-        int frames = got / wave;
+        int frames = got / frameBytes;
         // A short read with no whole frame pins the position at the end, so later calls return 0.
         if (frames == 0) { framesRead = Frames; return 0; }
         framesRead += frames;

@@ -152,8 +152,8 @@ public sealed class Store
         switch (key)
         {
             case "startAt":
-                var seconds = Number(value);
-                if (seconds is not double fraction || !double.IsFinite(fraction)) return false;
+                var number = Number(value);
+                if (number is not double fraction || !double.IsFinite(fraction)) return false;
                 // Clamped to 0..0.95: 1.2 becomes 0.95, -0.1 becomes 0.
                 StartAt = Math.Min(Math.Max(fraction, 0.0), 0.95);
                 break;
@@ -189,8 +189,8 @@ public sealed class Store
 
         if (root.Value.TryGetProperty("startAt", out var start))
         {
-            double? seconds = Number(start);
-            if (seconds is double fraction && double.IsFinite(fraction))
+            double? number = Number(start);
+            if (number is double fraction && double.IsFinite(fraction))
                 StartAt = Math.Min(Math.Max(fraction, 0.0), 0.95);
             else wrongShape = true;
         }
@@ -232,12 +232,12 @@ public sealed class Store
         // Writes the last folder's waiting decisions before decisionsFile and the in-memory state
         // are replaced.
         Flush();
-        string folderFolder = Path.Combine(SupportDir, Library.FolderKey(folder));
+        string decisionsDir = Path.Combine(SupportDir, Library.FolderKey(folder));
         if (OwnsSupportFolder)
         {
-            try { Directory.CreateDirectory(folderFolder); } catch { }
+            try { Directory.CreateDirectory(decisionsDir); } catch { }
         }
-        string file = Path.Combine(folderFolder, "decisions.json");
+        string file = Path.Combine(decisionsDir, "decisions.json");
         decisionsFile = file;
         // State is cleared before reading, so a missing or unreadable file leaves this folder
         // empty rather than showing the last one's decisions.
@@ -249,7 +249,7 @@ public sealed class Store
 
         if (OwnsSupportFolder)
         {
-            bool writable = Writable(folderFolder);
+            bool writable = Writable(decisionsDir);
             SetSaveError(writable ? null : SaveFailure("Permission denied"), decisions: true);
         }
 
