@@ -677,7 +677,7 @@ public sealed class Bridge
         // Library's live lists. The result is posted back to the UI thread.
         pushQueue.Async(() =>
         {
-            var songs = SongsJson(snapshot.Item1, snapshot.Item2);
+            var songs = SongsJson(snapshot.version, snapshot.songs);
             // The songs array and the rest are built separately so the cached songs text can be
             // reused. The rest always has at least its folder members, so replacing its leading
             // "{" with the songs member keeps the JSON valid.

@@ -176,9 +176,9 @@ public sealed class MainForm : Form
         try
         {
             var dark = 1;
-            Native.DwmSetWindowAttribute(Handle, 20, ref dark, sizeof(int));
-            var noCaption = 0;
-            Native.DwmSetWindowAttribute(Handle, 35, ref noCaption, sizeof(int));
+            Native.DwmSetWindowAttribute(Handle, Native.DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, sizeof(int));
+            var black = 0;
+            Native.DwmSetWindowAttribute(Handle, Native.DWMWA_CAPTION_COLOR, ref black, sizeof(int));
         }
         catch { }
     }
@@ -425,7 +425,7 @@ public sealed class MainForm : Form
         settings.IsGeneralAutofillEnabled = false;
         settings.IsPasswordAutosaveEnabled = false;
         // Every request on the virtual host is answered from the files under web/
-        core.AddWebResourceRequestedFilter("https://app.kurator/*", CoreWebView2WebResourceContext.All);
+        core.AddWebResourceRequestedFilter(Bridge.Origin + "*", CoreWebView2WebResourceContext.All);
         core.WebResourceRequested += OnWebResourceRequested;
         core.NavigationStarting += OnNavigationStarting;
         core.NavigationCompleted += OnNavigationCompleted;
@@ -440,7 +440,7 @@ public sealed class MainForm : Form
                 or CoreWebView2ProcessFailedKind.RenderProcessUnresponsive or CoreWebView2ProcessFailedKind.BrowserProcessExited)) return;
             bridge.PageLoaded = false;
             RefreshMenu();
-            core.Navigate("https://app.kurator/index.html");
+            core.Navigate(Bridge.AppPage);
         });
         core.ScriptDialogOpening += OnScriptDialog;
         core.WebMessageReceived += OnWebMessage;
@@ -456,7 +456,7 @@ public sealed class MainForm : Form
     {
         bridge.PageLoaded = false;
         RefreshMenu();
-        webView.CoreWebView2?.Navigate("https://app.kurator/index.html");
+        webView.CoreWebView2?.Navigate(Bridge.AppPage);
     }
 
     private void Launch()
@@ -479,7 +479,7 @@ public sealed class MainForm : Form
 
         if (!store.OwnsSupportFolder)
             System.Windows.Forms.MessageBox.Show(this,
-                "Kurator Is Already Open With This Support Folder. Changes Here Won't Be Saved.",
+                Store.OtherCopyMessage,
                 "Kurator Is Already Open", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
         if (store.SetAsideDamaged)
@@ -552,7 +552,7 @@ public sealed class MainForm : Form
         if (bridge.FailedLoads < 3)
         {
             bridge.FailedLoads++;
-            MainThread.After(0.5 * bridge.FailedLoads, () => webView.CoreWebView2?.Navigate("https://app.kurator/index.html"));
+            MainThread.After(0.5 * bridge.FailedLoads, () => webView.CoreWebView2?.Navigate(Bridge.AppPage));
         }
     }
 
@@ -607,7 +607,7 @@ public sealed class MainForm : Form
     private void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         // Only messages from the app's own origin are handled.
-        if (!e.Source.StartsWith("https://app.kurator/", StringComparison.Ordinal)) return;
+        if (!e.Source.StartsWith(Bridge.Origin, StringComparison.Ordinal)) return;
         JsonDocument document;
         try { document = JsonDocument.Parse(e.WebMessageAsJson); } catch { return; }
         var root = document.RootElement;
