@@ -35,7 +35,7 @@ public sealed class Bridge
     public Action? OnTrashFinished;
     public Action? OnFolderChanged;
 
-    // Hooks supplied by MainWindow, which owns the WebView2 controller.
+    // Hooks supplied by MainForm, which owns the WebView2 controller.
     public Action<string>? PostToPage;                                   // a {event,payload} line for the page
     public Func<string, Action<string?, string?>, bool>? RunInPage;     // page-script evaluation (Bridge.Evaluate)
     public IWin32Window? Window;                                          // for the folder picker and the save dialog

@@ -1,13 +1,10 @@
 namespace Kurator;
 
-/// <summary>
-/// Sequential and Random are listed before Off.
-/// </summary>
 public enum PlayState { Idle, Loading, Playing, Paused, Stopped }
 
 /// <summary>
 /// What pressing Play with nothing loaded (or after the track ended) loads next. 'Random' favors songs
-/// never played, then those not heard lately.
+/// never played, then those not heard lately. Sequential and Random are listed before Off.
 /// </summary>
 public enum AutoplayMode
 {
@@ -40,7 +37,7 @@ public sealed partial class Song
 	/// Drops a leading zero by parsing everything but the last character: "08A" shows as "8A". A
 	/// name that does not start with a digit is shown unchanged.
 	/// </summary>
-	public string CamelotDisplay => KeyName.Length > 0 ? (KeyName.Length >= 1 && char.IsAsciiDigit(KeyName[0])) ? (int.TryParse(KeyName.AsSpan(0, KeyName.Length - 1), out var n) ? n + "" + KeyName[KeyName.Length - 1] : KeyName) : KeyName : "";
+	public string CamelotDisplay => KeyName.Length > 0 ? char.IsAsciiDigit(KeyName[0]) ? (int.TryParse(KeyName.AsSpan(0, KeyName.Length - 1), out var n) ? $"{n}{KeyName[KeyName.Length - 1]}" : KeyName) : KeyName : "";
 
 	/// <summary>Without a title tag, the file name stands in, minus any leading track number.</summary>
 	public string SongText => TagReader.Clean(Title.Length > 0 ? Title : TagReader.StripTrackNumber(System.IO.Path.GetFileNameWithoutExtension(Rel.Length > 0 ? Rel : Title)));

@@ -80,11 +80,10 @@ public static class Json
         // Accepts a whole number written with a fraction or exponent: 1e3 or 1000.0 gives 1000.
         // The 9.2e18 bound keeps the cast below long.MaxValue (about 9.22e18), and 2.5 gives
         // false.
-        return v.TryGetDouble(out var d)
-            && Math.Floor(d) == d
-            && Math.Abs(d) < 9.2e18
-            ? (value = (long)d) == value
-            : false;
+        if (!v.TryGetDouble(out var d) || Math.Floor(d) != d || Math.Abs(d) >= 9.2e18)
+            return false;
+        value = (long)d;
+        return true;
     }
 
     /// <summary>An absent key or a value that is not a number gives null.</summary>
@@ -145,10 +144,8 @@ public static class Json
     /// <summary>A string as a quoted JSON literal.</summary>
     public static string Quote(string text)
     {
-        // U+2028 and U+2029 get the same treatment as in ScriptSafe, so the literal can sit inside
-        // a script.
-        var sb = new StringBuilder(JsonSerializer.Serialize(text, Options));
-        return sb.Replace("\u2028", "\\u2028").Replace("\u2029", "\\u2029").ToString();
+        // ScriptSafe escapes U+2028 and U+2029, so the literal can sit inside a script.
+        return ScriptSafe(JsonSerializer.Serialize(text, Options));
     }
 
     /// <summary>Escapes U+2028 and U+2029 so the text can sit inside a script.</summary>

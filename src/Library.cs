@@ -225,7 +225,7 @@ public sealed class Library
 	{
 		lock (gate) if (dirty) SaveSnapshotLocked();
 		// Waits for the I/O queue, which now holds the snapshot queued just above.
-		ioQueue.Sync(null);
+		ioQueue.Sync();
 	}
 
 	// ---------- Cache folder names ----------

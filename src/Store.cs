@@ -216,7 +216,7 @@ public sealed class Store
         {
             w.WriteStartObject();
             // A setting is JSON true or false.
-            if (Autoplay) w.WriteBoolean("autoplay", true); else w.WriteBoolean("autoplay", false);
+            w.WriteBoolean("autoplay", Autoplay);
             if (SavedFolder != null) w.WriteString("folder", SavedFolder); else w.WriteNull("folder");
             w.WriteNull("folderBookmark");  // No bookmark on this platform.
             if (savedFolderKey != null) w.WriteString("folderKey", savedFolderKey); else w.WriteNull("folderKey");
@@ -568,7 +568,7 @@ public sealed class Store
         int version = 1;
         // Tries up to 99 numbered names; if the last also exists, the move fails and this returns
         // false.
-        while (File.Exists(moved) && version < 100) { version++; moved = Path.Combine($"{Path.GetDirectoryName(file)}", $"{Path.GetFileName(file)}.damaged-{when}-{version}"); }
+        while (File.Exists(moved) && version < 100) { version++; moved = Path.Combine(Path.GetDirectoryName(file), $"{Path.GetFileName(file)}.damaged-{when}-{version}"); }
         try { File.Move(file, moved); return true; }
         catch { return false; }
     }

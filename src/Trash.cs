@@ -1,6 +1,6 @@
 namespace Kurator;
 
-/// <summary>What Empty Trash accomplished — and everything it could not.</summary>
+/// <summary>What a move to the Recycle Bin accomplished — and everything it could not.</summary>
 public sealed class TrashResult
 {
     public List<string> Moved = [];
